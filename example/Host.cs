@@ -1,0 +1,14 @@
+// Plays the game's part: a server and one client per name given, each running NetSampleMod.
+using Kiln;
+using NetSample;
+
+var server = new Game("server", ui: false);
+server.Load(new NetSampleMod());
+foreach (var name in args)
+{
+    var client = new Game(name);
+    client.Load(new NetSampleMod());
+    client.Join(server);
+    server.Step();
+    client.Press("F9");
+}
