@@ -2,12 +2,10 @@
 using Kiln;
 using NetSample;
 
-var server = new Game("server", ui: false);
-server.Load(new NetSampleMod());
+var server = new Game("server", ui: false).Load(new NetSampleMod());
 foreach (var name in args)
 {
-    var client = new Game(name);
-    client.Load(new NetSampleMod());
+    var client = new Game(name).Load(new NetSampleMod());
     client.Join(server);
     server.Step();
     client.Press("F9");

@@ -1,4 +1,4 @@
-// A stand-in for Kiln and its game, not the real one: just enough of both for NetSample to run.
+// A stand-in for Kiln and its game, not the real one.
 using System.Reflection;
 
 namespace Kiln;
@@ -27,7 +27,7 @@ public enum NetDirection { ClientToServer, ServerToClient }
 public enum ToastKind { Info, Success, Warning }
 public readonly record struct TickInfo(ulong Step);
 public delegate void TickHandler(in TickInfo t);
-public sealed class Tick { public event TickHandler? Pre; internal void Fire(ulong step) => Pre?.Invoke(new TickInfo(step)); }
+public sealed class Tick { ulong _step; public event TickHandler? Pre; internal void Fire() => Pre?.Invoke(new TickInfo(++_step)); }
 public sealed class SubscribeAttribute : Attribute;
 public sealed record NetPeerReadyEvent(Game Peer);
 
@@ -43,15 +43,11 @@ public static class Log
     public static void Info(string text) => Game.Current.Print("info", text);
     public static void Warn(string text) => Game.Current.Print("warn", text);
 }
-
 public static class Hud { public static void Toast(string text, ToastKind kind = ToastKind.Info) => Game.Current.Print("toast " + kind, text); }
 public static class Ui { public static bool Available => Game.Current.HasUi; }
 public static class KeyBindings { public static void Register(string id, string key, Action run, string help) => Game.Current.Keys[key] = run; }
 
-public sealed record NetContext(Game Sender, NetChannel Channel)
-{
-    public void Reply<T>(T m) where T : INetMessage<T> => Sender.Channels.GetValueOrDefault(Channel.Name)?.Deliver(m, Channel.Side);
-}
+public sealed record NetContext(Game Sender, NetChannel Channel) { public void Reply<T>(T m) where T : INetMessage<T> => Channel.Send(Sender, m); }
 
 public sealed record NetChannel(Game Side, string Name, string Version, bool Negotiate)
 {
@@ -63,34 +59,31 @@ public sealed record NetChannel(Game Side, string Name, string Version, bool Neg
         return this;
     }
 
-    public bool SendToServer<T>(T m) where T : INetMessage<T> => Side.Server?.Channels.GetValueOrDefault(Name)?.Deliver(m, Side) == true;
+    public bool SendToServer<T>(T m) where T : INetMessage<T> => Send(Side.Server, m);
+    public int SendToAll<T>(T m, Game except) where T : INetMessage<T> => Side.Clients.Count(c => c != except && Send(c, m));
 
-    public int SendToAll<T>(T m, Game? except = null) where T : INetMessage<T> =>
-        Side.Clients.Count(c => c != except && c.Channels.GetValueOrDefault(Name)?.Deliver(m, Side) == true);
-
-    // The bytes cross as they would on the wire, and are decoded on the receiving side.
-    internal bool Deliver<T>(T m, Game from) where T : INetMessage<T>
+    internal bool Send<T>(Game? to, T m) where T : INetMessage<T>
     {
+        if (to?.Channels.GetValueOrDefault(Name) is not { } ch) return false;
         var bytes = new MemoryStream();
         m.Encode(new NetWriter(new BinaryWriter(bytes)));
         bytes.Position = 0;
         var r = new NetReader(new BinaryReader(bytes));
-        if (_handlers.GetValueOrDefault(typeof(T)) is Action<T, NetContext> h) Side.As(() => h(T.Decode(ref r), new NetContext(from, this)));
+        if (ch._handlers.GetValueOrDefault(typeof(T)) is Action<T, NetContext> h) to.As(() => h(T.Decode(ref r), new NetContext(Side, ch)));
         return true;
     }
 
     public override string ToString() => $"{Name} v{Version}";
 }
 
-// One running game, one side: a server, or a client that joins one. It is also the peer a mod sees.
 public sealed class Game(string name, string? kilnVersion = "1.0", bool ui = true)
 {
-    public static Game Current { get; private set; } = null!;
+    internal static Game Current = null!;
     public string Name => name;
     public string? KilnVersion => kilnVersion;
     public bool HasUi => ui;
     public bool ServerHasKiln => Server != null;
-    public Tick Tick { get; } = new();
+    public readonly Tick Tick = new();
     public event Action<Game>? ServerReady, ServerVanilla;
     public event Action<string, string[]>? Rejected;
     event Action<object>? Posted;
@@ -98,38 +91,38 @@ public sealed class Game(string name, string? kilnVersion = "1.0", bool ui = tru
     internal readonly List<Game> Clients = [];
     internal readonly Dictionary<string, NetChannel> Channels = [];
     internal readonly Dictionary<string, Action> Keys = [];
-    ulong _step;
 
     public bool HasChannel(string channel) => Channels.ContainsKey(channel);
     public NetChannel Channel(string channel, string version, bool negotiate) => Channels[channel] = new(this, channel, version, negotiate);
 
-    public void Load(Mod mod) => As(() =>
+    public Game Load(Mod mod) => As(() =>
     {
         mod.OnLoad();
-        foreach (var method in mod.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-            if (method.IsDefined(typeof(SubscribeAttribute)) && method.GetParameters()[0].ParameterType is var type)
-                Posted += e => { if (type.IsInstanceOfType(e)) method.Invoke(mod, [e]); };
+        foreach (var method in mod.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(m => m.IsDefined(typeof(SubscribeAttribute))))
+            Posted += e => { if (method.GetParameters()[0].ParameterType.IsInstanceOfType(e)) method.Invoke(mod, [e]); };
     });
 
     public void Join(Game server) => As(() =>
     {
         if (server.KilnVersion == null) { ServerVanilla?.Invoke(server); return; }
-        var missing = server.Channels.Values.Where(c => c.Negotiate && Channels.GetValueOrDefault(c.Name)?.Version is { } v && v != c.Version).ToArray();
-        if (missing.Length > 0) { Rejected?.Invoke("the server holds " + string.Join(", ", missing), [.. missing.Select(c => c.Name)]); return; }
+        var missing = server.Channels.Values.Where(c => c.Negotiate && HasChannel(c.Name) && Channels[c.Name].Version != c.Version).Select(c => c.Name).ToArray();
+        if (missing.Length > 0) { Rejected?.Invoke("another version of " + string.Join(", ", missing), missing); return; }
         Server = server;
         server.Clients.Add(this);
         ServerReady?.Invoke(server);
         server.As(() => server.Posted?.Invoke(new NetPeerReadyEvent(this)));
     });
 
-    public void Step() => As(() => Tick.Fire(++_step));
+    public void Step() => As(Tick.Fire);
     public void Press(string key) => As(() => Keys.GetValueOrDefault(key)?.Invoke());
     internal void Print(string tag, string text) => Console.WriteLine($"[{name}] {tag}: {text}");
 
-    internal void As(Action run)
+    internal Game As(Action run)
     {
         var was = Current;
         Current = this;
-        try { run(); } finally { Current = was; }
+        run();
+        Current = was;
+        return this;
     }
 }
